@@ -76,7 +76,7 @@ namespace TrophyAssister
                 return;
             }
 
-            bool visible = Lines.Count > 0 && !Hud.IsUserHidden();
+            bool visible = Lines.Count > 0 && !global::Hud.IsUserHidden();
             if (label.gameObject.activeSelf != visible)
             {
                 label.gameObject.SetActive(visible);

@@ -415,10 +415,10 @@ namespace TrophyAssister
 
             if (TrophyAssisterPlugin.PityEnabled.Value && dry > 0)
             {
-                // growth mode compounds per miss, with its own rate for rare trophies;
+                // compound mode compounds per miss, with its own rate for rare trophies;
                 // flat mode adds a fixed amount per miss
 
-                if ((PityMode)TrophyAssisterPlugin.PityModeSetting.Value == PityMode.Growth)
+                if ((PityMode)TrophyAssisterPlugin.PityModeSetting.Value == PityMode.Compound)
                 {
                     // The small epsilon makes a base chance equal to the threshold count as rare
                     // despite float rounding. The test uses the base chance before
@@ -426,7 +426,7 @@ namespace TrophyAssister
                     float growth = baseChance <= TrophyAssisterPlugin.RareThreshold.Value + 0.0001f
                         ? TrophyAssisterPlugin.RareGrowthPerKill.Value
                         : TrophyAssisterPlugin.PityGrowthPerKill.Value;
-                    // Growth example: base 0.05, growth 0.1, 5 misses: 0.05 × 1.1^5 ≈ 0.081.
+                    // Compound example: base 0.05, growth 0.1, 5 misses: 0.05 × 1.1^5 ≈ 0.081.
                     c *= Mathf.Pow(1f + growth, dry);
                 }
                 else

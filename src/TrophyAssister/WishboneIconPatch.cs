@@ -15,7 +15,7 @@ namespace TrophyAssister
         /// Read by reflection because the field is not public; if it is missing, Prepare turns the
         /// patch off instead of failing at load.
         /// </summary>
-        private static readonly FieldInfo IconsField = AccessTools.Field(typeof(Hud), "m_statusEffects");
+        private static readonly FieldInfo IconsField = AccessTools.Field(typeof(global::Hud), "m_statusEffects");
         private static readonly Color IconRed = new Color(1f, 0.30f, 0.25f, 1f);
 
         /// <summary>
@@ -25,9 +25,9 @@ namespace TrophyAssister
         private static bool Prepare() => TargetMethod() != null && IconsField != null;
 
         private static MethodBase TargetMethod() =>
-            AccessTools.Method(typeof(Hud), "UpdateStatusEffects");
+            AccessTools.Method(typeof(global::Hud), "UpdateStatusEffects");
 
-        private static void Postfix(Hud __instance, List<StatusEffect> statusEffects)
+        private static void Postfix(global::Hud __instance, List<StatusEffect> statusEffects)
         {
             if (!TrophyFinder.HasTarget || statusEffects == null) return;
             // Any failure here is swallowed so the status bar keeps drawing.
