@@ -160,7 +160,6 @@ public class Terminal
 
     public class ConsoleCommand
     {
-        public readonly string Command, Description;
         readonly Action<ConsoleEventArgs> m_action;
         readonly Func<List<string>> m_tabOptionsFetcher;
 
@@ -168,8 +167,6 @@ public class Terminal
             bool option1 = false, bool option2 = false, bool option3 = false, bool option4 = false,
             bool option5 = false, bool option6 = false, Func<List<string>> tabOptions = null, bool refreshTabOptions = false)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             m_tabOptionsFetcher = tabOptions;
             Commands[command] = this;
