@@ -41,7 +41,7 @@ namespace TrophyAssister.Tests
             foreach (var kv in Chances)
                 kv.Key.m_chance = kv.Value;
             World.Me.GetTrophies().Clear();
-            Game.instance.GetPlayerProfile().m_playerStats[0].m_enemyStats[0].Clear();
+            Game.instance.GetPlayerProfile().m_playerStats.m_enemyStats.Clear();
             Character.GetAllCharacters().RemoveAll(c => c != World.Tame && c != World.Wild);
             Player.m_localPlayer = World.Me;
             World.Me.GetSEMan().GetStatusEffects().RemoveAll(e => e is SE_Finder);

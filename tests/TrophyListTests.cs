@@ -30,6 +30,11 @@ namespace TrophyAssister.Tests
         [Fact]
         public void SettingsTurnTheirPartsOff()
         {
+            // With pity off no dry kill is counted, so only the kill stats show the Deer.
+            TrophyAssisterPlugin.PityEnabled.Value = false;
+            GameChance("Deer", 0f);
+            Assert.Contains("| Deer | <color=#7CFC7C>Next drop: 50 %</color> / <i>Not collected yet</i>", Type("kill Deer", "trophies"));
+
             GameChance("Boar", 1f);
             Type("kill Boar");
             TrophyAssisterPlugin.SpoilerFree.Value = false;

@@ -280,7 +280,7 @@ namespace TrophyAssister
         public static Dictionary<string, float> KilledCreatures()
         {
             // Any failure here is logged and gives null. HasKilled then goes by pity alone.
-            try { return Game.instance?.GetPlayerProfile()?.m_playerStats[0].m_enemyStats[0]; }
+            try { return Game.instance?.GetPlayerProfile()?.m_playerStats.m_enemyStats; }
             catch (Exception e) { TrophyAssisterPlugin.Log.LogWarning($"Couldn't read kill stats: {e.Message}"); return null; }
         }
 

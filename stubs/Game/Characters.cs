@@ -55,7 +55,7 @@ public class Character : MonoBehaviour
         Player me = Player.m_localPlayer;
         if (me != null && (attacker == me || attacker != null && attacker.IsTamed() && follows == me.gameObject))
         {
-            Dictionary<string, float> kills = Game.instance.GetPlayerProfile().m_playerStats[0].m_enemyStats[0];
+            Dictionary<string, float> kills = Game.instance.GetPlayerProfile().m_playerStats.m_enemyStats;
             kills[m_name] = (kills.TryGetValue(m_name, out float n) ? n : 0f) + 1f;
         }
         var drop = GetComponent<CharacterDrop>();

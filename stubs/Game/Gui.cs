@@ -13,12 +13,12 @@ using UnityEngine.UI;
 public class PlayerProfile
 {
     public long m_playerID;
-    public PlayerStats[] m_playerStats = { new PlayerStats() };
+    public PlayerStats m_playerStats = new PlayerStats();
 
     public class PlayerStats
     {
         // Kills by creature name.
-        public Dictionary<string, float>[] m_enemyStats = { new Dictionary<string, float>() };
+        public Dictionary<string, float> m_enemyStats = new Dictionary<string, float>();
     }
 
     public long GetPlayerID() => m_playerID;
